@@ -1,8 +1,8 @@
 /*
  * Test helper: loads the plug-in as the host does, with a config file of the test's own, gives the
  * main player a backpack and unlocked delivery slots, and builds a planet with two interstellar
- * stations and two dispensers. Dispose sends OnDestroy. Harmony patches are process-wide, so the
- * tests run one at a time.
+ * stations and two dispensers. Dispose sends OnDestroy and removes the config file. Harmony
+ * patches are process-wide, so the tests run one at a time.
  */
 using System.Reflection;
 using BepInEx;
@@ -19,15 +19,15 @@ internal sealed class Host : IDisposable
     public readonly PlanetTransport Transport = new PlanetTransport { stationPool = new StationComponent[3], dispenserPool = new DispenserComponent[3] };
     public readonly PlanetFactory Factory;
     private readonly LogisticsAutoDeployPlugin _plugin;
+    private readonly string _configFolder = Directory.CreateTempSubdirectory().FullName;
 
     /// <summary>
     /// Entities 1 and 2 are stations 1 and 2, entities 3 and 4 dispensers 1 and 2.
     /// </summary>
     public Host(params string[] configLines)
     {
-        string folder = Directory.CreateTempSubdirectory().FullName;
-        File.WriteAllLines(Path.Combine(folder, LogisticsAutoDeployPlugin.PluginGuid + ".cfg"), configLines);
-        Paths.ConfigPath = folder;
+        File.WriteAllLines(Path.Combine(_configFolder, LogisticsAutoDeployPlugin.PluginGuid + ".cfg"), configLines);
+        Paths.ConfigPath = _configFolder;
         _plugin = new LogisticsAutoDeployPlugin();
         Send("Awake");
 
@@ -56,7 +56,11 @@ internal sealed class Host : IDisposable
             storage.grids[Array.FindIndex(storage.grids, g => g.count == 0)] = new StorageComponent.GRID { itemId = pairs[i], count = pairs[i + 1], stackSize = pairs[i + 1] };
     }
 
-    public void Dispose() => Send("OnDestroy");
+    public void Dispose()
+    {
+        Send("OnDestroy");
+        Directory.Delete(_configFolder, true);
+    }
 
     private void Send(string message) =>
         typeof(LogisticsAutoDeployPlugin).GetMethod(message, BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_plugin, null);
