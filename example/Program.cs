@@ -83,9 +83,9 @@ UIMechaWindow mechaWindow = new UIMechaWindow { mecha = mecha };
 (string, int, Func<int>) warpSlot = ("warp storage slot 0", Warper, () => mecha.warpStorage.grids[0].count);
 Step("Mecha window: press the fuel replenish button (0)", () => mechaWindow.OnAutoReplenishButtonClick(0), fuelSlots);
 Step("Mecha window: press the warper replenish button (4)", () => mechaWindow.OnAutoReplenishButtonClick(4), warpSlot);
-Console.WriteLine("The mecha burns 25 fuel from slot 0 and uses 10 warpers.");
-mecha.reactorStorage.grids[0].count -= 25;
-mecha.warpStorage.grids[0].count -= 10;
+Console.WriteLine("The mecha burns half the fuel of slot 0 and uses half its warpers.");
+mecha.reactorStorage.grids[0].count /= 2;
+mecha.warpStorage.grids[0].count /= 2;
 Step("The game ticks (tick 600, a 60th)", () => mecha.GameTick(600, 1f / 60), fuelSlots[0], warpSlot);
 
 Send(plugin, "OnDestroy");
