@@ -2,7 +2,8 @@
  * Stand-in for the optional orbital-ring add-on's curvature logistics: the stations of a planet
  * with an orbital ring use the add-on's own vessel item, and its two replenish methods, which the
  * add-on runs where the game replenishes a station, fill a station's vessels from the main
- * player's backpack.
+ * player's backpack. Each of the two counts and takes with the storage calls itself, since the
+ * plug-in's transpiler rewrites each of them on its own.
  */
 using System;
 using System.Collections.Generic;
