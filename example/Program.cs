@@ -13,7 +13,8 @@ using UnityEngine;
 const int Drone = 5001, Vessel = 5002, Bot = 5003, Warper = 1210, FuelA = 1801, FuelB = 1802;
 
 // BepInEx loads a soft dependency before the plug-in that names it.
-if (args.Contains("--orbital-ring"))
+bool orbitalRing = args.Contains("--orbital-ring");
+if (orbitalRing)
     Assembly.Load("ProjectOrbitalRing");
 
 Paths.ConfigPath = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
@@ -63,7 +64,7 @@ Step("Control panel station inspector: click the empty warper slot", () => stati
 Step("Control panel dispenser inspector: click the empty bot slot", () => new UIControlPanelDispenserInspector { player = player, transport = transport, dispenserId = 3 }.OnCourierIconClick(0),
     ("dispenser 3 bots", Bot, () => dispensers[3].idleCourierCount));
 
-if (args.Contains("--orbital-ring"))
+if (orbitalRing)
     RunOrbitalRing();
 
 Console.WriteLine("\n== Mecha (backpack first, then the delivery slots) ==");
