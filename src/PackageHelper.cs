@@ -128,9 +128,9 @@ internal static class PackageHelper
 
         count = remain;
         inc = gotInc;
-        // On return, itemId is the target id if anything was taken and 0 otherwise, and count is
-        // the total from both sources.
-        itemId = remain > 0 ? targetItemId : 0;
+        // On return, itemId is the target id (or, for a wildcard, the id the storage took) if
+        // anything was taken and 0 otherwise, and count is the total from both sources.
+        itemId = remain > 0 ? (targetItemId > 0 ? targetItemId : itemId) : 0;
     }
 
     public static int TakeItemFromAll(StorageComponent storage, int itemId, int count, out int inc)

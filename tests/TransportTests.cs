@@ -5,6 +5,7 @@
  */
 using System.Reflection;
 using HarmonyLib;
+using LogisticsAutoDeploy;
 using Xunit;
 using static Host;
 
@@ -96,6 +97,18 @@ public class TransportTests
 
         Assert.Equal((4, 4), (host.Station(1).idleDroneCount, host.Station(2).warperCount));
         Assert.Equal((30, 30), (host.Delivery(Drone), host.Delivery(Warper)));
+    }
+
+    [Fact]
+    public void WildcardTailTakeFromBackpackReturnsTheItemIdItTook()
+    {
+        using Host host = new Host();
+        Stock(host, 5, 30, Drone);
+        object[] args = { host.Player.package, 0, 3, 0, false };
+
+        typeof(LogisticsAutoDeployPlugin).Assembly.GetType("LogisticsAutoDeploy.PackageHelper")!.GetMethod("TakeTailItemsFromAll")!.Invoke(null, args);
+
+        Assert.Equal((Drone, 3, 2), ((int)args[1], (int)args[2], host.Backpack(Drone)));
     }
 
     [Fact]

@@ -72,10 +72,12 @@ public class StorageComponent
 
     /// <summary>
     /// Leaves the id and the count actually taken in its arguments, and id 0 when nothing was
-    /// taken.
+    /// taken. An id of 0 takes the item of the last filled slot.
     /// </summary>
     public void TakeTailItems(ref int itemId, ref int count, out int inc, bool useBan)
     {
+        for (int i = size - 1; i >= 0 && itemId <= 0; i--)
+            itemId = grids[i].count > 0 ? grids[i].itemId : 0;
         count = TakeFromTail(itemId, count, out inc);
         if (count == 0)
             itemId = 0;
