@@ -1,5 +1,5 @@
 /*
- * Job 1: Awake applies the patch groups that the config file asks for under the plug-in's Harmony
+ * Awake applies the patch groups that the config file asks for under the plug-in's Harmony
  * id, and OnDestroy removes them all.
  */
 using HarmonyLib;

@@ -1,5 +1,5 @@
 /*
- * Jobs 5 to 7: the mecha's fuel chamber, its empty slots and its warp storage refilled from the
+ * The mecha's fuel chamber, its empty slots and its warp storage refilled from the
  * backpack first and the delivery slots second, and the branches they rest on.
  */
 using Xunit;

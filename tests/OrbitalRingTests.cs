@@ -1,5 +1,5 @@
 /*
- * Job 8: with the optional orbital-ring add-on loaded, the vessel click fill takes the add-on's
+ * With the optional orbital-ring add-on loaded, the vessel click fill takes the add-on's
  * vessel item and the add-on's replenish methods draw on the delivery slots (only while
  * EnableTransportAutoDeploy is on). The add-on is loaded before the plug-in, as the host does.
  */

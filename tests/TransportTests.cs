@@ -1,5 +1,5 @@
 /*
- * Jobs 2 to 4: the game's station and dispenser auto-replenish, the ILS warper top-up and the
+ * The game's station and dispenser auto-replenish, the ILS warper top-up and the
  * empty-slot click fill, each taking from the backpack first and the delivery slots second, and
  * the branches they rest on.
  */

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the game's storage, backpack and item tables: GameMain.mainPlayer, Player with its
  * backpack and delivery slots, StorageComponent, DeliveryPackage, ItemProto and LDB.items. The
- * storage does the real counting, taking and adding, since every job rests on it. Each slot
+ * storage does the real counting, taking and adding, since every feature rests on it. Each slot
  * carries its inc, and a take or an add hands on that slot's share of it.
  */
 using System;
