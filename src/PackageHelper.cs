@@ -5,9 +5,6 @@
  * methods. The take methods report the amount actually taken, together with inc summed over every
  * source.
  */
-using System.Reflection.Emit;
-using HarmonyLib;
-
 namespace LogisticsAutoDeploy;
 
 internal static class PackageHelper
@@ -42,44 +39,43 @@ internal static class PackageHelper
     }
 
     /// <summary>
-    /// Returns the total taken from both sources, which is what remain holds rather than what is
-    /// still missing, and sums inc from each take. It returns 0 for a null player, an id of 0 or
-    /// less, or a count of 0 or less.
+    /// Returns the total taken from both sources, and sums inc from each take. It returns 0 for a
+    /// null player, an id of 0 or less, or a count of 0 or less.
     /// </summary>
     public static int TakeFromPackageThenDelivery(Player player, int itemId, int wantCount, out int inc)
     {
         inc = 0;
         if (player == null || itemId <= 0 || wantCount <= 0) return 0;
 
-        int remain = 0;
+        int taken = 0;
 
         if (player.package != null)
         {
-            remain = player.package.TakeItem(itemId, wantCount, out int fromPackageInc);
+            taken = player.package.TakeItem(itemId, wantCount, out int fromPackageInc);
             inc += fromPackageInc;
         }
 
-        if (remain < wantCount && player.deliveryPackage != null && player.deliveryPackage.unlocked)
+        if (taken < wantCount && player.deliveryPackage != null && player.deliveryPackage.unlocked)
         {
             // Delivery is asked for the shortfall until it is met, a take yields nothing, or 20
             // rounds pass. Example: want 50, the backpack gives 30, delivery is asked for 20 and
             // gives 20, so the loop ends at 50.
             int safety = 0;
-            while (remain < wantCount && safety < 20)
+            while (taken < wantCount && safety < 20)
             {
                 safety++;
                 int tryId = itemId;
-                int tryCount = wantCount - remain;
+                int tryCount = wantCount - taken;
                 player.deliveryPackage.TakeItems(ref tryId, ref tryCount, out int deliveryInc);
                 if (tryCount <= 0)
                     break;
 
-                remain += tryCount;
+                taken += tryCount;
                 inc += deliveryInc;
             }
         }
 
-        return remain;
+        return taken;
     }
 
     // StorageComponent.TakeTailItems does not drain delivery package. Use this wrapper when stock may be in delivery package.
@@ -106,31 +102,31 @@ internal static class PackageHelper
         int wantCount = count;
 
         storage.TakeTailItems(ref itemId, ref count, out inc, useBan);
-        int remain = count;
+        int taken = count;
         int gotInc = inc;
 
-        if (targetItemId > 0 && remain < wantCount && player.deliveryPackage != null && player.deliveryPackage.unlocked)
+        if (targetItemId > 0 && taken < wantCount && player.deliveryPackage != null && player.deliveryPackage.unlocked)
         {
             int safety = 0;
-            while (remain < wantCount && safety < 20)
+            while (taken < wantCount && safety < 20)
             {
                 safety++;
                 int tryId = targetItemId;
-                int tryCount = wantCount - remain;
+                int tryCount = wantCount - taken;
                 player.deliveryPackage.TakeItems(ref tryId, ref tryCount, out int deliveryInc);
                 if (tryCount <= 0)
                     break;
 
-                remain += tryCount;
+                taken += tryCount;
                 gotInc += deliveryInc;
             }
         }
 
-        count = remain;
+        count = taken;
         inc = gotInc;
         // On return, itemId is the target id (or, for a wildcard, the id the storage took) if
         // anything was taken and 0 otherwise, and count is the total from both sources.
-        itemId = remain > 0 ? (targetItemId > 0 ? targetItemId : itemId) : 0;
+        itemId = taken > 0 ? (targetItemId > 0 ? targetItemId : itemId) : 0;
     }
 
     public static int TakeItemFromAll(StorageComponent storage, int itemId, int count, out int inc)
