@@ -160,16 +160,15 @@ namespace LogisticsAutoDeploy
 
             // Example: warperMaxCount 50 and warperCount 20 request 30. A full or overfull station
             // stops here.
-            int idleWarpers = station.warperMaxCount - station.warperCount;
-            if (idleWarpers <= 0) return;
+            int needed = station.warperMaxCount - station.warperCount;
+            if (needed <= 0) return;
 
-            int wPackageCount;
             // The returned count is what was actually taken and may be less than requested. Only
             // that amount is added, so the station never goes past its maximum.
-            int wInc = PackageHelper.TakeFromPackageThenDelivery(GameMain.mainPlayer, WarperItemId, idleWarpers, out wPackageCount);
-            if (wInc > 0)
+            int got = PackageHelper.TakeFromPackageThenDelivery(GameMain.mainPlayer, WarperItemId, needed, out _);
+            if (got > 0)
             {
-                station.warperCount += wInc;
+                station.warperCount += got;
             }
         }
 
@@ -283,11 +282,11 @@ namespace LogisticsAutoDeploy
             if (needed <= 0) return true;
 
             // Items are taken from the inventory first, then from the delivery slots. The out
-            // count is not used here.
-            int inc = PackageHelper.TakeFromPackageThenDelivery(player, CourierItemId, needed, out _);
-            if (inc > 0)
+            // inc is not used here.
+            int got = PackageHelper.TakeFromPackageThenDelivery(player, CourierItemId, needed, out _);
+            if (got > 0)
             {
-                dispenser.idleCourierCount += inc;
+                dispenser.idleCourierCount += got;
                 VFAudio.Create("transfer-item", null, Vector3.zero, true);
                 // Returning false only after items were moved stops the game's own handler from
                 // also acting on this click. When nothing was available, the handler runs as
@@ -328,10 +327,10 @@ namespace LogisticsAutoDeploy
             int needed = capacity - station.workDroneCount;
             if (needed <= 0) return true;
 
-            int inc = PackageHelper.TakeFromPackageThenDelivery(player, DroneItemId, needed, out _);
-            if (inc > 0)
+            int got = PackageHelper.TakeFromPackageThenDelivery(player, DroneItemId, needed, out _);
+            if (got > 0)
             {
-                station.idleDroneCount += inc;
+                station.idleDroneCount += got;
                 VFAudio.Create("transfer-item", null, Vector3.zero, true);
                 return false;
             }
@@ -377,10 +376,10 @@ namespace LogisticsAutoDeploy
                 }
             }
 
-            int inc = PackageHelper.TakeFromPackageThenDelivery(player, shipItemId, needed, out _);
-            if (inc > 0)
+            int got = PackageHelper.TakeFromPackageThenDelivery(player, shipItemId, needed, out _);
+            if (got > 0)
             {
-                station.idleShipCount += inc;
+                station.idleShipCount += got;
                 VFAudio.Create("transfer-item", null, Vector3.zero, true);
                 return false;
             }
@@ -402,10 +401,10 @@ namespace LogisticsAutoDeploy
             int needed = station.warperMaxCount;
             if (needed <= 0) return true;
 
-            int inc = PackageHelper.TakeFromPackageThenDelivery(player, WarperItemId, needed, out _);
-            if (inc > 0)
+            int got = PackageHelper.TakeFromPackageThenDelivery(player, WarperItemId, needed, out _);
+            if (got > 0)
             {
-                station.warperCount += inc;
+                station.warperCount += got;
                 VFAudio.Create("transfer-item", null, Vector3.zero, true);
                 return false;
             }
