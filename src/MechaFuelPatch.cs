@@ -7,6 +7,9 @@
  * slot and return anything that did not fit to the backpack.
  */
 using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
 using HarmonyLib;
 
 namespace LogisticsAutoDeploy;
@@ -19,10 +22,10 @@ internal static class MechaFuelPatch
     /// Both MethodInfos are resolved once, and if the helper lookup fails the transpiler leaves
     /// every instruction unchanged.
     /// </summary>
-    private static readonly System.Reflection.MethodInfo StorageTakeItemMethod =
+    private static readonly MethodInfo StorageTakeItemMethod =
         AccessTools.Method(typeof(StorageComponent), nameof(StorageComponent.TakeItem), new[] { typeof(int), typeof(int), typeof(int).MakeByRefType() });
 
-    private static readonly System.Reflection.MethodInfo HelperTakeItemMethod =
+    private static readonly MethodInfo HelperTakeItemMethod =
         AccessTools.Method(typeof(PackageHelper), nameof(PackageHelper.TakeItemFromAll), new[]
         {
             typeof(StorageComponent), typeof(int), typeof(int), typeof(int).MakeByRefType()
@@ -39,17 +42,17 @@ internal static class MechaFuelPatch
     [HarmonyPatch(typeof(Mecha), "AutoReplenishFuel", new[] { typeof(int), typeof(int) })]
     [HarmonyPatch(typeof(Mecha), "AutoReplenishWarper", new Type[] { })]
     [HarmonyTranspiler]
-    private static System.Collections.Generic.IEnumerable<CodeInstruction> AutoReplenishFuel_Transpiler(System.Collections.Generic.IEnumerable<CodeInstruction> instructions)
+    private static IEnumerable<CodeInstruction> AutoReplenishFuel_Transpiler(IEnumerable<CodeInstruction> instructions)
     {
         foreach (CodeInstruction code in instructions)
         {
-            if (code.opcode == System.Reflection.Emit.OpCodes.Callvirt || code.opcode == System.Reflection.Emit.OpCodes.Call)
+            if (code.opcode == OpCodes.Callvirt || code.opcode == OpCodes.Call)
             {
-                if (code.operand is System.Reflection.MethodInfo method &&
+                if (code.operand is MethodInfo method &&
                     method == StorageTakeItemMethod &&
                     HelperTakeItemMethod != null)
                 {
-                    yield return new CodeInstruction(System.Reflection.Emit.OpCodes.Call, HelperTakeItemMethod);
+                    yield return new CodeInstruction(OpCodes.Call, HelperTakeItemMethod);
                     continue;
                 }
             }
